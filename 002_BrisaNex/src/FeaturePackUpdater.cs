@@ -906,8 +906,8 @@ internal sealed class FeaturePackUpdater
             response.EnsureSuccessStatusCode();
             var contentLength = response.Content.Headers.ContentLength;
             if (contentLength.HasValue && contentLength.Value > MaxZipBytes) throw new InvalidDataException("功能包 ZIP 超过 10 MiB。");
-            await using var input = await response.Content.ReadAsStreamAsync(cancellationToken);
-            await using var output = new FileStream(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+            using var input = await response.Content.ReadAsStreamAsync(cancellationToken);
+            using var output = new FileStream(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None);
             var buffer = new byte[64 * 1024];
             long total = 0;
             while (true)

@@ -34,6 +34,8 @@ internal static class Program
             Path.Combine(baseDirectory, "bin", "ffprobe.exe"),
             Path.Combine(baseDirectory, "models", "faster-whisper-small", "model.bin")
         };
-        return Array.TrueForAll(requiredFiles, File.Exists) ? 0 : 10;
+        return Array.TrueForAll(requiredFiles, File.Exists) ? FeaturePackUpdater.SelfCheck(baseDirectory, AppVersion) : 10;
     }
+
+    internal static string AppVersion => typeof(Program).Assembly.GetName().Version!.ToString(3);
 }

@@ -57,12 +57,13 @@ internal sealed class MainForm : Form
         foreach (var pair in _featurePacks.EnvironmentVariables()) startInfo.EnvironmentVariables[pair.Key] = pair.Value;
         try
         {
-            _backend = Process.Start(startInfo) ?? throw new InvalidOperationException("进程未启动");
-            _backend.SynchronizingObject = this;
-            _backend.EnableRaisingEvents = true;
-            _backend.Exited += (_, _) =>
+            var backend = Process.Start(startInfo) ?? throw new InvalidOperationException("进程未启动");
+            _backend = backend;
+            backend.SynchronizingObject = this;
+            backend.EnableRaisingEvents = true;
+            backend.Exited += (_, _) =>
             {
-                if (!_closing && _backend.ExitCode != 0) BackendFailed($"后端退出，代码 {_backend.ExitCode}");
+                if (!_closing && backend.ExitCode != 0) BackendFailed($"后端退出，代码 {backend.ExitCode}");
             };
         }
         catch (Exception error)

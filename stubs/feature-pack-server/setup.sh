@@ -10,4 +10,4 @@ if [ ! -f tls/server.crt ]; then
     -addext "subjectAltName=DNS:api.beldenex.example" -keyout tls/server.key -out tls/server.crt
 fi
 cp tls/server.crt /usr/local/share/ca-certificates/api.beldenex.example.crt
-update-ca-certificates
+update-ca-certificates --fresh

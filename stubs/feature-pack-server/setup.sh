@@ -11,3 +11,6 @@ if [ ! -f tls/server.crt ]; then
 fi
 cp tls/server.crt /usr/local/share/ca-certificates/api.beldenex.example.crt
 update-ca-certificates --fresh
+# Sync Mono's store once more: when a remade certificate replaces an old one, the first sync writes the new
+# one and then deletes the old one's file, which has the same subject-hash name.
+cert-sync /etc/ssl/certs/ca-certificates.crt

@@ -43,6 +43,8 @@ internal sealed class MainForm : Form
     protected override void OnFormClosing(FormClosingEventArgs e)
     {
         _closing = true;
+        // Detach from the form first: the Exited event of the kill must not be marshalled to a closing window.
+        if (_backend != null) _backend.SynchronizingObject = null;
         try { if (_backend is { HasExited: false }) _backend.Kill(); } catch { }
         base.OnFormClosing(e);
     }

@@ -389,7 +389,9 @@ internal sealed class FeaturePackUpdater
                 TryDeleteFile(downloadPath);
             }
         }
-        catch (OperationCanceledException)
+        // Only the caller's own cancellation is reported as cancelled; an HttpClient timeout also
+        // throws OperationCanceledException and is recorded below as a failure.
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
             return new FeaturePackCheckResult(false, false, "功能包检查已取消。");
         }

@@ -537,24 +537,24 @@ internal sealed class FeaturePackUpdater
         if (!verifier.VerifySignature(signature)) throw new InvalidDataException("功能包 Ed25519 签名无效。");
 
         using var document = JsonDocument.Parse(manifestBytes);
-        var root0 = document.RootElement;
+        var manifestRoot = document.RootElement;
         // Requires exactly these ten fields; an extra field such as "comment" is rejected like a
         // missing one.
-        RequireObjectProperties(root0,
+        RequireObjectProperties(manifestRoot,
             "schema_version", "component", "version", "revision", "key_id", "engine_api",
             "min_app_version", "max_app_version_exclusive", "created_at", "files");
-        if (ReadInt(root0, "schema_version") != 1 || ReadString(root0, "component") != Component) throw new InvalidDataException("manifest 协议不兼容。");
-        var version = ReadNonEmptyString(root0, "version", 40);
-        var revision = ReadInt(root0, "revision");
-        if (revision < 1 || ReadString(root0, "key_id") != KeyId || ReadInt(root0, "engine_api") != EngineApi)
+        if (ReadInt(manifestRoot, "schema_version") != 1 || ReadString(manifestRoot, "component") != Component) throw new InvalidDataException("manifest 协议不兼容。");
+        var version = ReadNonEmptyString(manifestRoot, "version", 40);
+        var revision = ReadInt(manifestRoot, "revision");
+        if (revision < 1 || ReadString(manifestRoot, "key_id") != KeyId || ReadInt(manifestRoot, "engine_api") != EngineApi)
         {
             throw new InvalidDataException("manifest revision、key 或 engine_api 无效。");
         }
-        var minApp = ReadNonEmptyString(root0, "min_app_version", 40);
-        var maxApp = ReadNonEmptyString(root0, "max_app_version_exclusive", 40);
+        var minApp = ReadNonEmptyString(manifestRoot, "min_app_version", 40);
+        var maxApp = ReadNonEmptyString(manifestRoot, "max_app_version_exclusive", 40);
         if (!IsCompatible(_appVersion, minApp, maxApp)) throw new InvalidDataException("功能包与当前 Windows 版本不兼容。");
-        ReadNonEmptyString(root0, "created_at", 80);
-        var files = root0.GetProperty("files");
+        ReadNonEmptyString(manifestRoot, "created_at", 80);
+        var files = manifestRoot.GetProperty("files");
         if (files.ValueKind != JsonValueKind.Array) throw new InvalidDataException("manifest files 必须是数组。");
         var declared = new Dictionary<string, (long Size, string Sha256)>(StringComparer.Ordinal);
         foreach (var item in files.EnumerateArray())

@@ -475,7 +475,7 @@ internal sealed class FeaturePackUpdater
             // old folder is deleted and replaced.
             if (Directory.Exists(destinationRoot))
             {
-                if (TryValidatePackage(destinationRoot, out var existing, out var validationError)
+                if (TryValidatePackage(destinationRoot, out var existing, out _)
                     && existing.Revision == manifest.Revision
                     && string.Equals(existing.Version, manifest.Version, StringComparison.Ordinal))
                 {
@@ -1204,9 +1204,7 @@ internal sealed class FeaturePackUpdater
             // "pack" is null, but the false availability flag already makes parsing return false.
             using var remoteNoUpdate = JsonDocument.Parse("""{"ok":true,"update_available":false,"pack":null}""");
             if (TryReadRemoteRelease(remoteNoUpdate.RootElement, out _)) return 26;
-            var transitionResult = RunStateTransitionSelfChecks(appDirectory, appVersion);
-            if (transitionResult != 0) return transitionResult;
-            return 0;
+            return RunStateTransitionSelfChecks(appDirectory, appVersion);
         }
         catch
         {
@@ -1251,7 +1249,7 @@ internal sealed class FeaturePackUpdater
             // validation before the temporary installation is published.
             var reference = verifier.ExtractAndValidate(
                 file.FullName,
-                new RemoteRelease(revision, version, "https://api.beldenex.example/", archiveSha, file.Length));
+                new RemoteRelease(revision, version, ApiOrigin.AbsoluteUri, archiveSha, file.Length));
             return reference.Revision == revision && reference.Version == version ? 0 : 23;
         }
         catch
